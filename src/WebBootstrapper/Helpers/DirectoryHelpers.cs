@@ -1,0 +1,37 @@
+using System.Management;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Windows.Forms;
+using System.IO;
+
+namespace WebBootstrapper.Helpers
+{
+	static class DirectoryHelpers
+	{
+		public static void SecureDirectoryAccess(string path)
+		{
+			if (Directory.Exists(path))
+			{
+				string strPermissions = "D:PAI(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)";
+				FileSecurity security = new FileSecurity();
+				security.SetSecurityDescriptorSddlForm(strPermissions);
+				File.SetAccessControl(path, security);
+			}
+		}
+
+		public static void EmptyDirectory(string path)
+		{
+			var di = new DirectoryInfo(path);
+			var files = di.GetFiles();
+			foreach (var file in files)
+			{
+				file.Delete();
+			}
+			var dirs = di.GetDirectories();
+			foreach (var dir in dirs)
+			{
+				dir.Delete(true);
+			}
+		}
+	}
+}
