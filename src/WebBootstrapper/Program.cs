@@ -46,7 +46,8 @@ namespace WebBootstrapper
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             }
 
-            ServicePointManager.EnableDnsRoundRobin = true;
+            // Mono does not implement this setter; Windows sets it as before.
+            try { ServicePointManager.EnableDnsRoundRobin = true; } catch (NotImplementedException) { }
             // 600000 ms is 10 minutes between DNS refreshes.
             ServicePointManager.DnsRefreshTimeout = 600000;
 

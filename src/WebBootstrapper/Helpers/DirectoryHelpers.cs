@@ -15,7 +15,8 @@ namespace WebBootstrapper.Helpers
 				string strPermissions = "D:PAI(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)";
 				FileSecurity security = new FileSecurity();
 				security.SetSecurityDescriptorSddlForm(strPermissions);
-				File.SetAccessControl(path, security);
+				// Mono has no access control lists; Windows sets them as before.
+				try { File.SetAccessControl(path, security); } catch (System.PlatformNotSupportedException) { }
 			}
 		}
 
