@@ -1,0 +1,32 @@
+// Stand-in for the downloaded installers (ndp48-web.exe and WebInstaller*.exe, which are Microsoft's and
+// ZentaVik's). Built once per name; the assembly name says which one runs, as the download is renamed.
+// Each appends "<name> <arguments>" to $STANDIN_LOG. ndp48-web also records .NET 4.8 in the
+// (stand-in) registry and exits with $STANDIN_NDP_EXIT (0 unless set, e.g. 3010 or 1641).
+using System;
+using System.IO;
+using System.Reflection;
+using Microsoft.Win32;
+
+internal static class Installer
+{
+    private static int Main(string[] args)
+    {
+        var name = Assembly.GetExecutingAssembly().GetName().Name;
+        var log = Environment.GetEnvironmentVariable("STANDIN_LOG");
+        var line = (name + " " + string.Join(" ", args)).Trim() + Environment.NewLine;
+        if (string.IsNullOrEmpty(log))
+            Console.Error.Write(line);
+        else
+            File.AppendAllText(log, line);
+
+        if (name != "ndp48-web")
+            return 0;
+        using (var ndpKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
+        {
+            ndpKey.SetValue("Release", 528040);
+            ndpKey.SetValue("Servicing", 0);
+        }
+        int exitCode;
+        return int.TryParse(Environment.GetEnvironmentVariable("STANDIN_NDP_EXIT"), out exitCode) ? exitCode : 0;
+    }
+}
