@@ -1,7 +1,7 @@
 // Stand-in for the downloaded installers (ndp48-web.exe and WebInstaller*.exe, which are Microsoft's and
 // ZentaVik's). Built once per name; the assembly name says which one runs, as the download is renamed.
-// Each appends "<name> <arguments>" to $STANDIN_LOG. ndp48-web also records .NET 4.8 in the
-// (stand-in) registry and exits with $STANDIN_NDP_EXIT (0 unless set, e.g. 3010 or 1641).
+// Each appends "<name> <arguments>" to $STANDIN_LOG (standard error when unset); ndp48-web also
+// records .NET 4.8 in the (stand-in) registry.
 using System;
 using System.IO;
 using System.Reflection;
@@ -26,7 +26,6 @@ internal static class Installer
             ndpKey.SetValue("Release", 528040);
             ndpKey.SetValue("Servicing", 0);
         }
-        int exitCode;
-        return int.TryParse(Environment.GetEnvironmentVariable("STANDIN_NDP_EXIT"), out exitCode) ? exitCode : 0;
+        return 0;
     }
 }

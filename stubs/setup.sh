@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Builds the program and its stand-ins for the Windows host into build/ (nothing of the machine is
-# touched): native and assembly stand-ins, a test code-signing root with Microsoft, ZentaVik, BriveMex
-# and Contoso signers, the signed installer stand-ins the meta proxy serves, the proxy's certificate
-# from the stand-in ZentaVik CA, and Mono's trust store (both roots) under build/xdg.
+# touched): native and assembly stand-ins; a test code-signing root with Microsoft, ZentaVik, BriveMex
+# and Contoso signers, and an untrusted root with a ZentaVik signer; the signed installer stand-ins the
+# meta proxy serves; the proxy's certificate from the stand-in ZentaVik CA; and Mono's trust store
+# (the test root and the ZentaVik CA) under build/xdg.
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 build=$repo/build
@@ -17,27 +18,29 @@ mcs -nologo -target:library -out:"$build/stubs/System.Device.dll" "$stubs/System
 mcs -nologo -target:library -out:"$build/stubs/System.Management.dll" "$stubs/System.Management.cs"
 
 cd "$build/certs"
-if [ ! -f root.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -keyout root.key -out root.crt -days 3650 \
-    -subj "/CN=WebBootstrapper Test Code Signing Root" 2>/dev/null
-  for signer in "Microsoft Corporation" ZentaVik BriveMex Contoso; do
-    file=${signer%% *}
-    openssl req -newkey rsa:2048 -nodes -keyout "$file.key" -out "$file.csr" -subj "/CN=$signer/O=$signer" 2>/dev/null
-    openssl x509 -req -in "$file.csr" -CA root.crt -CAkey root.key -CAcreateserial -days 3650 -out "$file.crt" \
-      -extfile <(printf 'extendedKeyUsage=codeSigning\n') 2>/dev/null
+signer() { # NAME SUBJECT CA-CERT CA-KEY EXTENSION
+  openssl req -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.csr" -subj "$2" 2>/dev/null
+  openssl x509 -req -in "$1.csr" -CA "$3" -CAkey "$4" -CAcreateserial -days 3650 -out "$1.crt" -extfile <(echo "$5") 2>/dev/null
+}
+if [ ! -f trust.pem ]; then
+  for root in root untrusted-root; do
+    openssl req -x509 -newkey rsa:2048 -nodes -keyout $root.key -out $root.crt -days 3650 \
+      -subj "/CN=WebBootstrapper Test $root" 2>/dev/null
   done
+  for name in "Microsoft Corporation" ZentaVik BriveMex Contoso; do
+    signer "${name%% *}" "/CN=$name/O=$name" root.crt root.key extendedKeyUsage=codeSigning
+  done
+  signer untrusted-ZentaVik "/CN=ZentaVik/O=ZentaVik" untrusted-root.crt untrusted-root.key extendedKeyUsage=codeSigning
   openssl x509 -inform DER -in "$repo/src/WebBootstrapper/SimpleMetaProxy/ZentaVikCA.crt" -out zentavik-ca.crt
-  openssl req -newkey rsa:2048 -nodes -keyout proxy.key -out proxy.csr -subj "/CN=127.0.0.1" 2>/dev/null
-  openssl x509 -req -in proxy.csr -CA zentavik-ca.crt -CAkey "$stubs/zentavik-ca.key" -CAcreateserial -days 3650 \
-    -out proxy.crt -extfile <(printf 'subjectAltName=IP:127.0.0.1,DNS:127.0.0.1\n') 2>/dev/null
+  signer proxy /CN=127.0.0.1 zentavik-ca.crt "$stubs/zentavik-ca.key" subjectAltName=IP:127.0.0.1,DNS:127.0.0.1
   cat root.crt zentavik-ca.crt > trust.pem
   XDG_CONFIG_HOME=$build/xdg cert-sync --quiet --user trust.pem
 fi
 
-# installer.cs <assembly name> <signer>; "-" leaves it unsigned
-installer() {
+# installer.cs built as NAME, signed by SIGNER's certificate into the proxy's folder
+installer() { # NAME SIGNER
   mcs -nologo -out:"$build/unsigned/$1.exe" "$stubs/installer.cs"
-  [ "$2" = - ] && return
+  rm -f "$build/www/windows/webinstaller/8/$1.exe"
   osslsigncode sign -certs "$2.crt" -key "$2.key" -in "$build/unsigned/$1.exe" \
     -out "$build/www/windows/webinstaller/8/$1.exe" >/dev/null
 }
