@@ -15,7 +15,7 @@ namespace WebBootstrapper.Helpers
 				string strPermissions = "D:PAI(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)";
 				FileSecurity security = new FileSecurity();
 				security.SetSecurityDescriptorSddlForm(strPermissions);
-				// Mono has no access control lists; Windows sets them as before.
+				// Mono does not implement access control; Windows sets it as before.
 				try { File.SetAccessControl(path, security); } catch (System.PlatformNotSupportedException) { }
 			}
 		}
