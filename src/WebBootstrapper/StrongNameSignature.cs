@@ -1,22 +1,31 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 
 namespace WebBootstrapper
 {
     /// <summary>
-    /// Authenticode check of a downloaded file. X509Certificate and X509Chain do it the same way on
-    /// Windows and under Mono, so no wintrust call is needed.
+    /// Authenticode check of a downloaded file. SignedCms, X509Certificate and X509Chain do it the same
+    /// way on Windows and under Mono, so no wintrust call is needed.
     /// </summary>
     public static class StrongNameSignature
     {
         /// <summary>
-        /// True when the file is signed, its signing certificate chains to a trusted root and the
-        /// certificate's name is the publisher's, e.g. "Microsoft" for "Microsoft Corporation".
+        /// True when the file's bytes match its signature, its signing certificate chains to a trusted
+        /// root and the certificate's name is the publisher's, e.g. "Microsoft" for "Microsoft Corporation".
         /// </summary>
         public static bool IsTrusted(string file, string publisher)
         {
             try
             {
+                if (!DigestMatches(file))
+                {
+                    return false;
+                }
+
                 var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
                 var name = signer.GetNameInfo(X509NameType.SimpleName, false);
                 if (name != publisher && !name.StartsWith(publisher + " ", StringComparison.Ordinal))
@@ -34,6 +43,34 @@ namespace WebBootstrapper
             {
                 // An unsigned or unreadable file is not trusted.
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Checks the PKCS#7 signature in the PE certificate table and compares the Authenticode hash of
+        /// the file with the digest that ends the signed SpcIndirectDataContent.
+        /// </summary>
+        private static bool DigestMatches(string file)
+        {
+            var data = File.ReadAllBytes(file);
+            var optionalHeader = BitConverter.ToInt32(data, 0x3c) + 24;
+            var checkSum = optionalHeader + 64;
+            var certificateEntry = optionalHeader + (BitConverter.ToUInt16(data, optionalHeader) == 0x20b ? 144 : 128);
+            var certificateTable = BitConverter.ToInt32(data, certificateEntry);
+            var certificateLength = BitConverter.ToInt32(data, certificateTable);
+
+            // WIN_CERTIFICATE: dwLength, wRevision, wCertificateType, then the SignedData.
+            var signedCms = new SignedCms();
+            signedCms.Decode(data.Skip(certificateTable + 8).Take(certificateLength - 8).ToArray());
+            signedCms.CheckSignature(true);
+
+            using (var hash = HashAlgorithm.Create(signedCms.SignerInfos[0].DigestAlgorithm.FriendlyName))
+            {
+                hash.TransformBlock(data, 0, checkSum, null, 0);
+                hash.TransformBlock(data, checkSum + 4, certificateEntry - checkSum - 4, null, 0);
+                hash.TransformFinalBlock(data, certificateEntry + 8, certificateTable - certificateEntry - 8);
+                var content = signedCms.ContentInfo.Content;
+                return content.Skip(content.Length - hash.Hash.Length).SequenceEqual(hash.Hash);
             }
         }
     }
