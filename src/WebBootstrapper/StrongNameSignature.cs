@@ -8,8 +8,8 @@ using System.Security.Cryptography.X509Certificates;
 namespace WebBootstrapper
 {
     /// <summary>
-    /// Authenticode check of a downloaded file. SignedCms, X509Certificate and X509Chain do it the same
-    /// way on Windows and under Mono, so no wintrust call is needed.
+    /// Authenticode check of a downloaded file. SignedCms and X509Chain do it the same way on Windows
+    /// and under Mono, so no wintrust call is needed.
     /// </summary>
     public static class StrongNameSignature
     {
@@ -21,12 +21,12 @@ namespace WebBootstrapper
         {
             try
             {
-                if (!DigestMatches(file))
+                var signer = VerifiedSigner(file);
+                if (signer == null)
                 {
                     return false;
                 }
 
-                var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
                 var name = signer.GetNameInfo(X509NameType.SimpleName, false);
                 if (name != publisher && !name.StartsWith(publisher + " ", StringComparison.Ordinal))
                 {
@@ -48,9 +48,10 @@ namespace WebBootstrapper
 
         /// <summary>
         /// Checks the PKCS#7 signature in the PE certificate table and compares the Authenticode hash of
-        /// the file with the digest that ends the signed SpcIndirectDataContent.
+        /// the file with the digest that ends the signed SpcIndirectDataContent; the signer's certificate
+        /// when they match, else null.
         /// </summary>
-        private static bool DigestMatches(string file)
+        private static X509Certificate2 VerifiedSigner(string file)
         {
             var data = File.ReadAllBytes(file);
             var optionalHeader = BitConverter.ToInt32(data, 0x3c) + 24;
@@ -70,7 +71,9 @@ namespace WebBootstrapper
                 hash.TransformBlock(data, checkSum + 4, certificateEntry - checkSum - 4, null, 0);
                 hash.TransformFinalBlock(data, certificateEntry + 8, certificateTable - certificateEntry - 8);
                 var content = signedCms.ContentInfo.Content;
-                return content.Skip(content.Length - hash.Hash.Length).SequenceEqual(hash.Hash);
+                return content.Skip(content.Length - hash.Hash.Length).SequenceEqual(hash.Hash)
+                    ? signedCms.SignerInfos[0].Certificate
+                    : null;
             }
         }
     }
