@@ -138,10 +138,13 @@ namespace WebBootstrapper.Helpers
     private static List<string> GetInstalledUpdates()
     {
       var installedUpdatesList = new List<string>();
-      var updates = new ManagementObjectSearcher("SELECT HotFixID FROM Win32_QuickFixEngineering");
-      foreach (var hotFix in updates.Get())
+      using (var updates = new ManagementObjectSearcher("SELECT HotFixID FROM Win32_QuickFixEngineering"))
+      using (var hotFixes = updates.Get())
       {
-        installedUpdatesList.Add(hotFix["HotFixID"].ToString());
+        foreach (var hotFix in hotFixes)
+        {
+          installedUpdatesList.Add(hotFix["HotFixID"].ToString());
+        }
       }
       return installedUpdatesList;
     }
