@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -33,15 +34,16 @@ namespace WebBootstrapper.Tests
             Assert.True(Check(Path.Combine(StandIn.Build, "certs", "proxy.crt"), ipOnly));
             Assert.False(Check(Path.Combine(StandIn.Build, "certs", "Contoso.crt"), ipOnly));
             Assert.False(Check(Path.Combine(StandIn.Build, "certs", "proxy.crt"), SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(Check(Path.Combine(StandIn.Build, "certs", "proxy.crt"), ipOnly, "https://download.installer.example/"));
         }
 
-        private static bool Check(string certificateFile, SslPolicyErrors errors)
+        private static bool Check(string certificateFile, SslPolicyErrors errors, string uri = "https://127.0.0.1:47443/")
         {
             var certificate = new X509Certificate2(certificateFile);
             var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             chain.Build(certificate);
-            return MetaProxies.ServerCertificateValidationCallbackForIpOnly(null, certificate, chain, errors);
+            return MetaProxies.ServerCertificateValidationCallbackForIpOnly(WebRequest.Create(uri), certificate, chain, errors);
         }
     }
 }

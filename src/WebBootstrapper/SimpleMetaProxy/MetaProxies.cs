@@ -145,6 +145,11 @@ namespace WebBootstrapper.SimpleMetaProxy
                 case SslPolicyErrors.None: return true;
 
                 case SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors:
+                    // only a request to an IP address (a meta proxy) may pass without its name
+                    var request = sender as HttpWebRequest;
+                    if (request == null || (request.Address.HostNameType != UriHostNameType.IPv4 && request.Address.HostNameType != UriHostNameType.IPv6))
+                        break;
+
                     foreach (var chainElement in chain.ChainElements)
                     {
                         var privateChain = new X509Chain();
