@@ -295,11 +295,12 @@ namespace WebBootstrapper
                 // Retry once through a running meta proxy
                 if (string.IsNullOrEmpty(MetaProxyIp))
                 {
-                    // This blocks the worker thread until a proxy is returned. Once MetaProxyIp is
-                    // set, a later failure skips this branch and returns false, so there are at
-                    // most two attempts per download.
+                    // This blocks the worker thread until a proxy, or none when no proxy answers,
+                    // is returned. Once MetaProxyIp is set, a later failure skips this branch and
+                    // returns false, so there are at most two attempts per download.
                     MetaProxyIp = _metaProxyTester.GetARunningProxy().Result;
-                    return DownloadFile(sourceUri, destinationFile);
+                    if (!string.IsNullOrEmpty(MetaProxyIp))
+                        return DownloadFile(sourceUri, destinationFile);
                 }
             }
 

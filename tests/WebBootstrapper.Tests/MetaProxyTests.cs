@@ -12,9 +12,22 @@ namespace WebBootstrapper.Tests
     public class MetaProxyTests
     {
         [Fact]
-        public async Task GetARunningProxyAnswersWithTheEmbeddedStandInProxy()
+        public async Task GetARunningProxyAnswersWithAProxyThatSaysPongOrWithNone()
         {
-            Assert.Equal("127.0.0.1:47443", await new MetaProxies().GetARunningProxy());
+            var proxies = new MetaProxies();
+            Assert.Equal("", await proxies.GetARunningProxy());
+
+            // Nothing listens on port 1, so its test fails first.
+            proxies.AvailableProxies["DE"] = new[] { "127.0.0.1:1", "127.0.0.1:47443" };
+            var proxy = StandIn.StartProxy();
+            try
+            {
+                Assert.Equal("127.0.0.1:47443", await proxies.GetARunningProxy());
+            }
+            finally
+            {
+                proxy.Kill();
+            }
         }
 
         [Fact]

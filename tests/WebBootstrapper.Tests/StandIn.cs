@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -58,6 +59,26 @@ namespace WebBootstrapper.Tests
             foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Exe)))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file).Replace("WebBootstrapper.exe", name)));
             return Path.Combine(dir, name);
+        }
+
+        /// <summary>Starts the stand-in meta proxy as run.sh does, once it listens.</summary>
+        public static Process StartProxy()
+        {
+            var certs = Path.Combine(Build, "certs");
+            var proxy = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo, "stubs", "metaproxy.py")}\" \"{Path.Combine(Build, "www")}\" 47443 \"{certs}/proxy.crt\" \"{certs}/proxy.key\"") { UseShellExecute = false });
+            for (var tries = 0; tries < 100; tries++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", 47443).Close();
+                    return proxy;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            return proxy;
         }
 
         public static string NewFolder()

@@ -55,6 +55,7 @@ namespace WebBootstrapper.SimpleMetaProxy
                     proxiesOrderedByDistance.Add(distanceFromHere, ipsInThisCountry);
             }
 
+            var untestedProxies = proxiesOrderedByDistance.Sum(pair => pair.Value.Length);
             foreach (var pairToTest in proxiesOrderedByDistance.OrderBy(obj => obj.Key))
             {
                 Parallel.ForEach(pairToTest.Value, (ip) =>
@@ -63,8 +64,12 @@ namespace WebBootstrapper.SimpleMetaProxy
 
                     TestConnection(ip, 1000).ContinueWith(o =>
                     {
-                        // first one to finish its test wins the race (Warning: we do not know the exact country of the TaskCompletionSource)
-                        serverToUseCompletionSrc.TrySetResult(ip);
+                        // first one to pass its test wins the race (Warning: we do not know the exact country of the TaskCompletionSource)
+                        if (o.Result)
+                            serverToUseCompletionSrc.TrySetResult(ip);
+                        // no proxy passed: answer with no proxy
+                        else if (Interlocked.Decrement(ref untestedProxies) == 0)
+                            serverToUseCompletionSrc.TrySetResult(string.Empty);
                     }, TaskContinuationOptions.None);
                 } 
             );
@@ -107,6 +112,8 @@ namespace WebBootstrapper.SimpleMetaProxy
             var tcs = new TaskCompletionSource<object>();
             var timer = new Timer(delegate { tcs.TrySetResult(null); });
             timer.Change(milliseconds, Timeout.Infinite);
+            // the waiting task keeps the timer alive until it fires
+            tcs.Task.ContinueWith(o => timer.Dispose());
             return tcs.Task;
         }
 
@@ -118,10 +125,12 @@ namespace WebBootstrapper.SimpleMetaProxy
             {
                 try
                 {
-                    var webClient = new WebClient();
-                    var result = webClient.DownloadString(uri);
+                    using (var webClient = new WebClient())
+                    {
+                        var result = webClient.DownloadString(uri);
 
-                    taskResult.TrySetResult(result);
+                        taskResult.TrySetResult(result);
+                    }
                 }
                 catch
                 {
