@@ -1,7 +1,8 @@
 // Stand-in for the downloaded installers (ndp48-web.exe and WebInstaller*.exe, which are Microsoft's and
 // ZentaVik's). Built once per name; the assembly name says which one runs, as the download is renamed.
 // Each appends "<name> <arguments>" to $STANDIN_LOG (standard error when unset); ndp48-web also
-// records .NET 4.8 in the (stand-in) registry.
+// records .NET 4.8 in the (stand-in) registry, unless STANDIN_NDP48_EXIT gives the exit code of a failed
+// install.
 using System;
 using System.IO;
 using System.Reflection;
@@ -21,6 +22,9 @@ internal static class Installer
 
         if (name != "ndp48-web")
             return 0;
+        var failure = Environment.GetEnvironmentVariable("STANDIN_NDP48_EXIT");
+        if (!string.IsNullOrEmpty(failure))
+            return int.Parse(failure);
         using (var ndpKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
         {
             ndpKey.SetValue("Release", 528040);

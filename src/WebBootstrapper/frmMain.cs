@@ -122,7 +122,16 @@ namespace WebBootstrapper
                             lblStatus.Text = @"Installing .NET 4.8 Framework ...";
                         }, null);
 
-                        var proc = Process.Start(procStart);
+                        Process proc = null;
+                        try
+                        {
+                            proc = Process.Start(procStart);
+                        }
+                        catch (Win32Exception)
+                        {
+                            // the elevation prompt was declined
+                        }
+
                         if (proc != null)
                         {
                             proc.WaitForExit();
@@ -169,7 +178,7 @@ namespace WebBootstrapper
             }
 
             // The registry is read again rather than trusting hadError. If the runtime still
-            // reports below 4.8, this block is skipped.
+            // reports below 4.8, this block is skipped and the error is shown.
             if (IsNet48Installed())
             {
                 var destinationFile = GetTempFileNameWithExtension(".exe");
@@ -198,25 +207,34 @@ namespace WebBootstrapper
                     {
                         // We need to forward the parameters which lead this process - else we might get restarted too often.
                         var args = Environment.GetCommandLineArgs();
-                        // For example, arguments "/a /b" after the program name give "/a /b".
+                        // For example, arguments "/a /b" after the program name give "/a /b"; an
+                        // argument with spaces is quoted again.
                         var commandArguments = string.Empty;
                         if (args.Length > 1)
                         {
                             for (int i = 1; i < args.Length; i++)
                             {
-                                commandArguments += " " + args[i];
+                                commandArguments += " " + (args[i].Contains(" ") ? "\"" + args[i] + "\"" : args[i]);
                                 commandArguments = commandArguments.Trim();
                             }
                         }
 
                         // The installer gets this bootstrapper's quoted path first, then the
                         // forwarded arguments.
-                        var proc = Process.Start(new ProcessStartInfo
+                        Process proc = null;
+                        try
                         {
-                            FileName = destinationFile,
-                            Verb = @"runas",
-                            Arguments = ("\"" + AppExe + "\" " + commandArguments).Trim()
-                        });
+                            proc = Process.Start(new ProcessStartInfo
+                            {
+                                FileName = destinationFile,
+                                Verb = @"runas",
+                                Arguments = ("\"" + AppExe + "\" " + commandArguments).Trim()
+                            });
+                        }
+                        catch (Win32Exception)
+                        {
+                            // the elevation prompt was declined
+                        }
 
                         if (proc != null)
                         {
@@ -240,6 +258,10 @@ namespace WebBootstrapper
                 {
                     hadError = true;
                 }
+            }
+            else
+            {
+                hadError = true;
             }
 
             if (hadError)

@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace WebBootstrapper.Tests
@@ -31,6 +34,36 @@ namespace WebBootstrapper.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Equal(new[] { netInstaller, $"WebInstaller {StandIn.Exe}" }, run.Log);
             Assert.False(run.TempFolderLeft);
+        }
+
+        [Fact]
+        public void FailedNet48InstallOrNoRunningProxyEndsWithTheDownloadError()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_NDP48_EXIT", "1");
+            try
+            {
+                var failed = StandIn.Run("win10-nonet", "", answers: ("ZentaVik 8 installation aborted", "Return"));
+                Assert.Equal(255, failed.ExitCode);
+                Assert.Equal(new[] { "ndp48-web /q /norestart" }, failed.Log);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STANDIN_NDP48_EXIT", null);
+            }
+
+            // A proxy port that never answers: its ping times out.
+            var silent = new TcpListener(IPAddress.Loopback, 47443);
+            silent.Start();
+            try
+            {
+                var run = StandIn.Run("win10", "", answers: ("ZentaVik 8 installation aborted", "Return"));
+                Assert.Equal(255, run.ExitCode);
+                Assert.Empty(run.Log);
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         [Fact]
