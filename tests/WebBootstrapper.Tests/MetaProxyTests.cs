@@ -26,7 +26,9 @@ namespace WebBootstrapper.Tests
             }
             finally
             {
+                // run.sh starts its own proxy only when the port is free
                 proxy.Kill();
+                proxy.WaitForExit();
             }
         }
 
