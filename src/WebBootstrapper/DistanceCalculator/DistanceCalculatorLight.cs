@@ -19,10 +19,10 @@ namespace WebBootstrapper.DistanceCalculator
       
       private static bool LoadCountryRecords()
       {
-          var ptech = Assembly.GetExecutingAssembly();
+          var assembly = Assembly.GetExecutingAssembly();
 
           const string resName = "WebBootstrapper.DistanceCalculator.countries.json";
-          using (var stream = ptech.GetManifestResourceStream(resName))
+          using (var stream = assembly.GetManifestResourceStream(resName))
           {
             if (stream == null) return false;
             using (var reader = new System.IO.StreamReader(stream))

@@ -18,9 +18,9 @@ namespace WebBootstrapper.SimpleMetaProxy
         {
             try
             {
-                using (var metaFil = Assembly.GetExecutingAssembly().GetManifestResourceStream(@"WebBootstrapper.MetaData.metaServers.json"))
+                using (var metaServersStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(@"WebBootstrapper.MetaData.metaServers.json"))
                 {
-                    AvailableProxies = DeserializeMetaServerStream(metaFil);
+                    AvailableProxies = DeserializeMetaServerStream(metaServersStream);
                 }
             }
             catch (Exception)
@@ -182,10 +182,10 @@ namespace WebBootstrapper.SimpleMetaProxy
 
         public static void InitiateSslTrust()
         {
-            var ptech = Assembly.GetExecutingAssembly();
+            var assembly = Assembly.GetExecutingAssembly();
             const string resName = "WebBootstrapper.SimpleMetaProxy.ZentaVikCA.crt";
             
-            using (Stream stream = ptech.GetManifestResourceStream(resName))
+            using (Stream stream = assembly.GetManifestResourceStream(resName))
             {
                 if (stream == null) return;
 
