@@ -86,10 +86,10 @@ namespace WebBootstrapper.SimpleMetaProxy
             {
                 try
                 {
-                    using (var cancellationTask = CancellationTokenWithTimeout(timeout))
+                    using (var timeoutTask = TimeoutTask(timeout))
                     {
                         var downloadStringTask = DownloadStringAsync($"https://{ipToTest}/cg/status/ping");
-                        var completedIndex = Task.WaitAny(downloadStringTask, cancellationTask);
+                        Task.WaitAny(downloadStringTask, timeoutTask);
 
                         // download task finished
                         if (downloadStringTask.IsCompleted)
@@ -107,7 +107,7 @@ namespace WebBootstrapper.SimpleMetaProxy
             return taskResult.Task;
         }
 
-        private static Task CancellationTokenWithTimeout(int milliseconds)
+        private static Task TimeoutTask(int milliseconds)
         {
             var tcs = new TaskCompletionSource<object>();
             var timer = new Timer(delegate { tcs.TrySetResult(null); });
