@@ -116,7 +116,7 @@ namespace WebBootstrapper
 
                         // Windows 7 runs the runtime installer with its UI and other systems run
                         // it quietly. Both suppress its own restart so this program can ask.
-                        procStart.Arguments = Helpers.OsHelpers.IsWin7() ? string.Concat("/norestart") : string.Concat("/q /norestart");
+                        procStart.Arguments = Helpers.OsHelpers.IsWin7() ? "/norestart" : "/q /norestart";
                         _synchronizationContext.Post(o =>
                         {
                             lblStatus.Text = @"Installing .NET 4.8 Framework ...";
