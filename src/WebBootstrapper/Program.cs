@@ -33,7 +33,6 @@ namespace WebBootstrapper
                 else
                 {
                     ServicePointManager.SecurityProtocol = Win7Helper.SetBestSSLProtocol();
-                    System.Drawing.Font SegoeUI = new System.Drawing.Font("Microsoft Sans Serif", 7.875F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
                 }
 
                 SetDefaultDllDirectories(LOAD_LIBRARY_SEARCH_USER_DIRS | LOAD_LIBRARY_SEARCH_SYSTEM32);

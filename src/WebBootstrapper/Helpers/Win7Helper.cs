@@ -40,8 +40,8 @@ namespace WebBootstrapper.Helpers
       // use, e.g: Tls1.2 for .NET 4.6+
       try
       {
-        // Tls1.3 (12288), Tls1.2, Tls1.1 and Tls1.0
-        var tls13 = (SecurityProtocolType)12288 | SecurityProtocolTypeExtensions.Tls12 | SecurityProtocolTypeExtensions.Tls11 | SecurityProtocolType.Tls;
+        // Tls1.3, Tls1.2, Tls1.1 and Tls1.0
+        var tls13 = SecurityProtocolType.Tls13 | SecurityProtocolTypeExtensions.Tls12 | SecurityProtocolTypeExtensions.Tls11 | SecurityProtocolType.Tls;
         ServicePointManager.SecurityProtocol = tls13;
         return tls13;
       }
@@ -111,10 +111,7 @@ namespace WebBootstrapper.Helpers
           if (!windowsUpdatesD.ContainsKey(update)) continue;
 
           var url = windowsUpdatesD[update];
-          using (var client = new WebClient())
-          {
-            Process.Start(url);
-          }
+          Process.Start(url);
         }
         catch (Exception)
         {
