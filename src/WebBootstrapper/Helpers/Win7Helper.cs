@@ -96,7 +96,7 @@ namespace WebBootstrapper.Helpers
     private static void OpenSecurityUpdatesInBrowser(List<string> updatesList)
     {
       var is64BitOs = Environment.Is64BitOperatingSystem;
-      var windowsUpdatesD = new Dictionary<string, string>()
+      var updateDownloadLinks = new Dictionary<string, string>()
       {
         { "KB4490628" , is64BitOs ? "http://catalog.s.download.windowsupdate.com/c/msdownload/update/software/secu/2019/03/windows6.1-kb4490628-x64_d3de52d6987f7c8bdc2c015dca69eac96047c76e.msu" : "http://catalog.s.download.windowsupdate.com/c/msdownload/update/software/secu/2019/03/windows6.1-kb4490628-x86_3cdb3df55b9cd7ef7fcb24fc4e237ea287ad0992.msu" },
         { "KB4474419" , is64BitOs ? "http://catalog.s.download.windowsupdate.com/c/msdownload/update/software/secu/2019/09/windows6.1-kb4474419-v3-x64_b5614c6cea5cb4e198717789633dca16308ef79c.msu" : "http://catalog.s.download.windowsupdate.com/c/msdownload/update/software/secu/2019/09/windows6.1-kb4474419-v3-x86_0f687d50402790f340087c576886501b3223bec6.msu" },
@@ -108,9 +108,9 @@ namespace WebBootstrapper.Helpers
       {
         try
         {
-          if (!windowsUpdatesD.ContainsKey(update)) continue;
+          if (!updateDownloadLinks.ContainsKey(update)) continue;
 
-          var url = windowsUpdatesD[update];
+          var url = updateDownloadLinks[update];
           Process.Start(url);
         }
         catch (Exception)
