@@ -122,16 +122,7 @@ namespace WebBootstrapper
                             lblStatus.Text = @"Installing .NET 4.8 Framework ...";
                         }, null);
 
-                        Process proc = null;
-                        try
-                        {
-                            proc = Process.Start(procStart);
-                        }
-                        catch (Win32Exception)
-                        {
-                            // the elevation prompt was declined
-                        }
-
+                        var proc = StartElevated(procStart);
                         if (proc != null)
                         {
                             proc.WaitForExit();
@@ -221,20 +212,12 @@ namespace WebBootstrapper
 
                         // The installer gets this bootstrapper's quoted path first, then the
                         // forwarded arguments.
-                        Process proc = null;
-                        try
+                        var proc = StartElevated(new ProcessStartInfo
                         {
-                            proc = Process.Start(new ProcessStartInfo
-                            {
-                                FileName = destinationFile,
-                                Verb = @"runas",
-                                Arguments = ("\"" + AppExe + "\" " + commandArguments).Trim()
-                            });
-                        }
-                        catch (Win32Exception)
-                        {
-                            // the elevation prompt was declined
-                        }
+                            FileName = destinationFile,
+                            Verb = @"runas",
+                            Arguments = ("\"" + AppExe + "\" " + commandArguments).Trim()
+                        });
 
                         if (proc != null)
                         {
@@ -272,6 +255,22 @@ namespace WebBootstrapper
                     MessageBox.Show(@"ZentaVik 8 could not download needed files! Please check your internet connection and retry.", @"ZentaVik 8 installation aborted", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     Environment.Exit(-1);
                 }, null);
+            }
+        }
+
+        /// <summary>
+        /// Starts an installer with its "runas" verb; null when it did not start, e.g. when the
+        /// elevation prompt was declined.
+        /// </summary>
+        private static Process StartElevated(ProcessStartInfo startInfo)
+        {
+            try
+            {
+                return Process.Start(startInfo);
+            }
+            catch (Win32Exception)
+            {
+                return null;
             }
         }
 
