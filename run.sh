@@ -39,7 +39,7 @@ export LD_LIBRARY_PATH=$build/stubs MONO_PATH=$build/stubs PATH=$repo/stubs/bin:
 export STANDIN_HOTFIXES=${STANDIN_HOTFIXES-KB4490628 KB4474419 KB4457144 KB3140245}
 # Mono's WebClient waits on thread-pool work, so with the pool's default minimum (one thread a core) the
 # meta proxy's first ping misses its one-second limit while the pool grows.
-export MONO_THREADS_PER_CPU=4
+export MONO_THREADS_PER_CPU=16
 
 started=()
 if [ -z "${DISPLAY:-}" ]; then
